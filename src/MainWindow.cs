@@ -6,6 +6,7 @@ using Shared;
 using Connex;
 using System.Reflection;
 using System.Xml.Serialization;
+using Action = System.Action;
 
 /// <summary>
 /// Main window of the tool. It shows three notebook pages (firmware, link configuration, fail-safe)
@@ -268,7 +269,7 @@ public class MainWindow : Gtk.Window, IPlatformUI
                 LinkParametersControl.Initialize(device);
 				// The fail-safe tab also needs firmware with major version 2 or higher, in
 				// addition to the ControlConfig feature.
-				if (device.ValvovoVersion.Major >= 2 && BrandingResourceResolver.CheckFeature("ControlConfig"))
+				if (device.AmnVersion.Major >= 2 && BrandingResourceResolver.CheckFeature("ControlConfig"))
 				{
 					thirdTabEnabled = true;
 					TabLabels[2].Visible = true;
@@ -458,7 +459,7 @@ public class MainWindow : Gtk.Window, IPlatformUI
         FWProgressPanel.Reset();
         string fileName = string.Empty;
         // A file is chosen in local mode, or whenever the OnlineMode feature is off.
-        if (OperationMode.Get() == Mode.Local || !BrandingResourceResolver.CheckFeature("OnlineMode"))//offline(always) or local mode show choose files dialgog
+        if (OperationMode.Get() == OperationModeEnum.Local || !BrandingResourceResolver.CheckFeature("OnlineMode"))//offline(always) or local mode show choose files dialgog
         {
 		
 	        FirmwareChooser chooser = new FirmwareChooser(this, "Choose Firmware to update");
@@ -530,19 +531,19 @@ public class MainWindow : Gtk.Window, IPlatformUI
     /// Unknown and Current show nothing. NewerAvailable offers an optional update, and Obsolete
     /// forces one.
     /// </summary>
-    public void OnCheckForNewAppVersion(VALVOVOServer.ClientVersionStatus status)
+    public void OnCheckForNewAppVersion(Connex.AMNServer.ClientVersionStatus status)
     {
         Application.Invoke(delegate
         {
             switch (status)
             {
-			    case VALVOVOServer.ClientVersionStatus.Unknown:
-			    case VALVOVOServer.ClientVersionStatus.Current:
+			    case Connex.AMNServer.ClientVersionStatus.Unknown:
+			    case Connex.AMNServer.ClientVersionStatus.Current:
 			        break;
-                case VALVOVOServer.ClientVersionStatus.NewerAvailable:
+                case Connex.AMNServer.ClientVersionStatus.NewerAvailable:
                     ShowVersionAlertPopup(false);
                     break;
-                case VALVOVOServer.ClientVersionStatus.Obsolete:
+                case Connex.AMNServer.ClientVersionStatus.Obsolete:
                     ShowVersionAlertPopup(true);
                     break;
             }
@@ -689,7 +690,7 @@ public class MainWindow : Gtk.Window, IPlatformUI
         {
             modeList.Add("Shadow");
         }
-        if (OperationMode.Get() == Mode.Local)
+        if (OperationMode.Get() == OperationModeEnum.Local)
         {
             modeList.Add("Local");
         }
@@ -700,7 +701,7 @@ public class MainWindow : Gtk.Window, IPlatformUI
 
         // The version comes from the entry assembly, so it reflects the running executable.
         Version version = System.Reflection.Assembly.GetEntryAssembly().GetName().Version;
-        if (OperationMode.Get() == Mode.Local)
+        if (OperationMode.Get() == OperationModeEnum.Local)
         {
             Title = string.Format(BrandingResourceResolver.GetString("MainWindowTitleFormat_5_Components"), version.Major, version.Minor, version.Build, version.Revision,modeString);
         }
@@ -709,7 +710,7 @@ public class MainWindow : Gtk.Window, IPlatformUI
             Title = string.Format(BrandingResourceResolver.GetString("MainWindowTitleFormat_3_Components"), version.Minor, version.Build,modeString);
         }
 			
-        if (OperationMode.Get() == Mode.Local)
+        if (OperationMode.Get() == OperationModeEnum.Local)
         {
             Title = string.Format(BrandingResourceResolver.GetString("MainWindowTitleFormat_5_Components"), version.Major, version.Minor, version.Build, version.Revision,modeString);
         }

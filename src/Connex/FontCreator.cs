@@ -2,6 +2,7 @@ using System;using System.Runtime.InteropServices;
 using System.Xml.Serialization;
 
 using Pango;
+using Shared;
 
 namespace Connex {
 

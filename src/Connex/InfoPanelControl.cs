@@ -76,8 +76,8 @@ namespace Connex
             // The non-short-circuit & is harmless here because both operands are plain bools.
             if (!UIUpdatingInProgress & connected)
             {
-                var valvovoVersion = deviceInfo.IsValvovoValid
-                        ? string.Format("{0}.{1}.{2}", deviceInfo.ValvovoVersion.Major, deviceInfo.ValvovoVersion.Minor, deviceInfo.ValvovoVersion.Build)
+                var valvovoVersion = deviceInfo.IsAmnValid
+                        ? string.Format("{0}.{1}.{2}", deviceInfo.AmnVersion.Major, deviceInfo.AmnVersion.Minor, deviceInfo.AmnVersion.Build)
                         : "N/A";
 
                 var serialNumber = deviceInfo.SerialNumber ?? "N/A";

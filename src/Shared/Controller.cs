@@ -1,7 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Threading.Tasks;
-using Connex.VALVOVOServer;
+using Connex.AMNServer;
 using Connex.LogServer;
 
 namespace Shared

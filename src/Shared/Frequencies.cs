@@ -13,7 +13,7 @@ namespace Shared
 
         /// <summary>
         /// Sorts the stored list in place, then keeps values by bandwidth: 20M drops
-        /// bonding-channel entries, 10M emits one midpoint per entry whose BondingChannel is 1. Any
+        /// bonding-channel entries, 40M emits one midpoint per entry whose BondingChannel is 1. Any
         /// other bandwidth yields an empty array.
         /// </summary>
         public string[] GetSortedList(DeviceInfo deviceInfo)
@@ -26,12 +26,12 @@ namespace Shared
             {
                 if (deviceInfo.Bandwidth == Bandwidth._20M)
                 {
-                    if (m_RawList[i].TransmitType != Connex.LogServer._1920_1200.SendMode.SendMode_BONDINGCHANNEL)
+                    if (m_RawList[i].TransmitType != (int)Frequency.TransmitTypeEnum.Only40MHZ)
                     {
                         list.Add(m_RawList[i].Value);
                     }
                 }
-                else if (deviceInfo.Bandwidth == Bandwidth._10M)
+                else if (deviceInfo.Bandwidth == Bandwidth._40M)
                 {
                     if (m_RawList[i].BondingChannel == 1)
                     {

@@ -19,7 +19,7 @@ namespace Shared
 
         public string Data { get; }
 
-        public LogServer.LogType LogType { get; }
+        public Connex.LogServer.LogType LogType { get; }
 
         public bool Sync { get; }
 

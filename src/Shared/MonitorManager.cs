@@ -1,5 +1,3 @@
-using GConfManager;
-
 namespace Shared
 {
     /// <summary>

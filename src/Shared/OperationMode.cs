@@ -13,7 +13,7 @@ namespace Shared
         {
             if (s_Mode == OperationModeEnum.Online)
             {
-                s_Mode = File.Exists(AppDomain.CurrentDomain.BaseDirectory + "local.txt") ? OperationModeEnum.OfflineLocalServer : OperationModeEnum.OfflinePreBuild;
+                s_Mode = File.Exists(AppDomain.CurrentDomain.BaseDirectory + "local.txt") ? OperationModeEnum.Local : OperationModeEnum.Online;
             }
             return s_Mode;
         }

@@ -8,6 +8,11 @@ namespace Shared
 {
     public static class Utils
     {
+        public static bool IsItWindows()
+        {
+            return Environment.OSVersion.Platform == PlatformID.Win32NT;
+        }
+
         public static byte[] ToByteArray(this String hexString)
         {
             if (hexString.Length % 2 != 0)

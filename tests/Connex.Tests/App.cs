@@ -1,0 +1,158 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using Connex;
+using Shared;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Connex.Tests
+{
+    /// <summary>
+    /// Runs the program once for the test run, as MainClass joins it (MainWindow, Controller,
+    /// DesktopSpecific), in Local mode, and plugs units of the USB stand-in (stubs/usb) into it.
+    /// </summary>
+    public static class App
+    {
+        static readonly string BaseDir = AppDomain.CurrentDomain.BaseDirectory;
+        static MainWindow _window;
+        static string _unitFile;
+
+        public static MainWindow Window
+        {
+            get
+            {
+                if (_window == null)
+                {
+                    File.WriteAllText(Path.Combine(BaseDir, "local.txt"), string.Empty);
+                    Environment.SetEnvironmentVariable("CONNEX_UNIT", Path.Combine(Path.GetTempPath(), "connex-no-unit"));
+                    new Thread(() => MainClass.Main(new string[0])) { IsBackground = true }.Start();
+                    _window = OnGtk(() => Gtk.Window.ListToplevels().OfType<MainWindow>().First());
+                }
+                return _window;
+            }
+        }
+
+        public static Controller Controller
+        {
+            get { return (Controller)Get<Delegate>(Window, "BurnFirmware").Target; }
+        }
+
+        public static DeviceAPI Api
+        {
+            get { return Get<DeviceAPI>(Controller, "_api"); }
+        }
+
+        /// <summary>The unit as the program last read it.</summary>
+        public static DeviceInfo Device
+        {
+            get { return Api.DeviceInfo; }
+        }
+
+        public static T OnGtk<T>(Func<T> func)
+        {
+            T result = default(T);
+            Exception error = null;
+            var done = new ManualResetEventSlim();
+            Gtk.Application.Invoke(delegate
+            {
+                try { result = func(); }
+                catch (Exception e) { error = e; }
+                finally { done.Set(); }
+            });
+            if (!done.Wait(60000))
+                throw new TimeoutException("GTK main loop did not answer");
+            if (error != null)
+                throw new Exception("On the GTK thread", error);
+            return result;
+        }
+
+        public static void OnGtk(Action action)
+        {
+            OnGtk(() => { action(); return 0; });
+        }
+
+        public static void WaitUntil(Func<bool> condition, int seconds = 40)
+        {
+            var end = DateTime.Now.AddSeconds(seconds);
+            while (!OnGtk(condition))
+            {
+                if (DateTime.Now > end)
+                    throw new TimeoutException("Condition not met in " + seconds + " s");
+                Thread.Sleep(100);
+            }
+        }
+
+        /// <summary>Reads a field of any visibility, as the widgets keep their children private.</summary>
+        public static T Get<T>(object owner, string name)
+        {
+            for (var type = owner.GetType(); type != null; type = type.BaseType)
+            {
+                var field = type.GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                if (field != null)
+                    return (T)field.GetValue(owner);
+            }
+            throw new MissingFieldException(owner.GetType().Name, name);
+        }
+
+        /// <summary>Calls a widget's handler as its event would.</summary>
+        public static void Call(object owner, string method, params object[] args)
+        {
+            OnGtk(() => owner.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(owner, args));
+        }
+
+        public static string Label(object owner, string name)
+        {
+            return OnGtk(() => Get<Gtk.Label>(owner, name).Text);
+        }
+
+        public static bool Visible(object owner, string name)
+        {
+            return OnGtk(() => Get<Gtk.Widget>(owner, name).Visible);
+        }
+
+        /// <summary>
+        /// Plugs a fresh copy of stubs/usb/NAME.unit, with extra lines that override its values,
+        /// and waits until the program has read it.
+        /// </summary>
+        public static string Plug(string unit, params string[] overrides)
+        {
+            Unplug();
+            var path = Path.Combine(Path.GetTempPath(), "connex-" + Guid.NewGuid().ToString("N") + ".unit");
+            File.WriteAllLines(path, File.ReadAllLines(Path.Combine(BaseDir, "units", unit + ".unit")).Concat(overrides));
+            Environment.SetEnvironmentVariable("CONNEX_UNIT", path);
+            _unitFile = path;
+            var info = Get<InfoPanelControl>(Window, "InfoPanel1");
+            WaitUntil(() => Get<Gtk.Widget>(info, "ModuleLabel").Visible && Get<Gtk.Label>(info, "ModuleLabel").Text != "Getting data..." && !Api.UpdateInProgress);
+            Thread.Sleep(500);
+            return path;
+        }
+
+        public static void Unplug()
+        {
+            if (_unitFile == null)
+                return;
+            File.Delete(_unitFile);
+            _unitFile = null;
+            WaitUntil(() => Visible(Window, "NoConnectionImage"));
+        }
+
+        /// <summary>Answers the modal message dialog that is open.</summary>
+        public static void Answer(Gtk.ResponseType response)
+        {
+            WaitUntil(() => Gtk.Window.ListToplevels().OfType<Gtk.MessageDialog>().Any(d => d.Visible));
+            OnGtk(() => Gtk.Window.ListToplevels().OfType<Gtk.MessageDialog>().First(d => d.Visible).Respond(response));
+        }
+
+        public static string Popup()
+        {
+            var popup = Get<Popup>(Window, "PopupNotification");
+            WaitUntil(() => popup.Visible);
+            var text = OnGtk(() => popup.Text);
+            OnGtk(() => popup.Visible = false);
+            return text;
+        }
+    }
+}

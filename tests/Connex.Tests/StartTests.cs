@@ -1,0 +1,20 @@
+using Xunit;
+
+namespace Connex.Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void WindowComesUpOnTheFirmwarePageWithNoUnit()
+        {
+            var window = App.Window;
+            App.Unplug();
+
+            Assert.True(App.Visible(window, "NoConnectionImage"));
+            Assert.False(App.Visible(window, "FWUpgradePanel"));
+            Assert.Equal(0, App.OnGtk(() => App.Get<Gtk.Notebook>(window, "notebook1").Page));
+            Assert.True(App.Visible(App.Get<InfoPanelControl>(window, "InfoPanel1"), "NoConnectionLabel1"));
+            Assert.EndsWith("(Local)", App.OnGtk(() => window.Title));
+        }
+    }
+}
