@@ -238,13 +238,15 @@ public class MainWindow : Gtk.Window, IPlatformUI
         Application.Invoke(delegate
         {
             bool visible = device != null;
+            // Every refresh starts from the firmware page alone, so a unit never keeps the tabs
+            // of the one read before it; a transmitter enables its tabs below.
+            notebook1.Page = 0;
+            SetActiveTabTextColor(notebook1.Page);
+            TabLabels[1].Visible = TabLabels[2].Visible = false;
+            isConnected = secondTabEnabled = thirdTabEnabled = false;
             if (!visible)
             {
-                notebook1.Page = 0;
-                SetActiveTabTextColor(notebook1.Page);
-                TabLabels[1].Visible = TabLabels[2].Visible = false;
                 FWProgressPanel.Visible = false;
-                isConnected = secondTabEnabled = thirdTabEnabled = false;
             }
             // This starts as the single-tab header and is upgraded below as more tabs become
             // available. Only the last value is loaded into the image.

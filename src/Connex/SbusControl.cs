@@ -288,7 +288,7 @@ namespace Connex
                     }
                     else if (data < -100)
                     {
-                        data = 100;
+                        data = -100;
                     }
 
                     // Keeps only the low byte of the two's-complement int, which is the inverse of

@@ -95,10 +95,10 @@ namespace Shared
 				// dropped rather than run twice.
 				Task.Factory.StartNew(() =>
 				{
-					// The first pass with true shows the device as busy using the cached info, and
-					// the second pass after UpdateDevice shows the refreshed values and re-enables
-					// the view.
-					_ui.UpdateComponents(_api.DeviceInfo, true);
+					// The first pass with true shows the device as busy using a copy of the cached
+					// info, which UpdateDevice clears and refills meanwhile, and the second pass
+					// after UpdateDevice shows the refreshed values and re-enables the view.
+					_ui.UpdateComponents(_api.DeviceInfo.Clone(), true);
 					_ui.UpdateRegisteredDevice(_api.RegisteredReceiversList, _api.DeviceInfo);
 					_api.UpdateDevice();
 					_webApi.LogToServer("Connected to device", LogType.LogTypeInfo, _api.DeviceInfo, false);

@@ -154,6 +154,7 @@ static void load(const char *path)
             memset(product, 0, sizeof product);
             strncpy((char *)product, strtok_r(NULL, " \t\r\n", &save), sizeof product);
         } else if (strcmp(key, "serial") == 0) {
+            memset(mac + 0x30, 0, 0x40);
             strncpy((char *)mac + 0x30, strtok_r(NULL, " \t\r\n", &save), 0x40 - 1);
         } else if (strcmp(key, "cell") == 0 || strcmp(key, "mac") == 0) {
             int id = (int)strtol(strtok_r(NULL, " \t\r\n", &save), NULL, 0), n = 0;

@@ -16,9 +16,18 @@ namespace Connex.Tests
     /// </summary>
     public static class App
     {
-        static readonly string BaseDir = AppDomain.CurrentDomain.BaseDirectory;
+        static readonly string BaseDir = Path.GetDirectoryName(typeof(App).Assembly.Location) + Path.DirectorySeparatorChar;
+
+        static App()
+        {
+            // The tests run in the test host's own domain, so that the entry assembly is set; the
+            // program's files beside its exe (local.txt) are looked up in the tests' folder.
+            var setup = (AppDomainSetup)typeof(AppDomain).GetProperty("SetupInformationNoCopy", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(AppDomain.CurrentDomain);
+            setup.ApplicationBase = BaseDir;
+        }
         static MainWindow _window;
         static string _unitFile;
+        static Thread _gtkThread;
 
         public static MainWindow Window
         {
@@ -53,11 +62,14 @@ namespace Connex.Tests
 
         public static T OnGtk<T>(Func<T> func)
         {
+            if (Thread.CurrentThread == _gtkThread)
+                return func();
             T result = default(T);
             Exception error = null;
             var done = new ManualResetEventSlim();
             Gtk.Application.Invoke(delegate
             {
+                _gtkThread = Thread.CurrentThread;
                 try { result = func(); }
                 catch (Exception e) { error = e; }
                 finally { done.Set(); }
@@ -67,6 +79,12 @@ namespace Connex.Tests
             if (error != null)
                 throw new Exception("On the GTK thread", error);
             return result;
+        }
+
+        /// <summary>Queues work on the GTK thread without waiting, for work that opens a modal dialog.</summary>
+        public static void Post(Action action)
+        {
+            Gtk.Application.Invoke(delegate { action(); });
         }
 
         public static void OnGtk(Action action)
@@ -119,12 +137,12 @@ namespace Connex.Tests
         /// </summary>
         public static string Plug(string unit, params string[] overrides)
         {
+            var info = Get<InfoPanelControl>(Window, "InfoPanel1");
             Unplug();
             var path = Path.Combine(Path.GetTempPath(), "connex-" + Guid.NewGuid().ToString("N") + ".unit");
             File.WriteAllLines(path, File.ReadAllLines(Path.Combine(BaseDir, "units", unit + ".unit")).Concat(overrides));
             Environment.SetEnvironmentVariable("CONNEX_UNIT", path);
             _unitFile = path;
-            var info = Get<InfoPanelControl>(Window, "InfoPanel1");
             WaitUntil(() => Get<Gtk.Widget>(info, "ModuleLabel").Visible && Get<Gtk.Label>(info, "ModuleLabel").Text != "Getting data..." && !Api.UpdateInProgress);
             Thread.Sleep(500);
             return path;
