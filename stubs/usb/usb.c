@@ -24,13 +24,19 @@
 /* commands (Shared/APPLICATION_COMMANDS.cs) */
 enum {
     TOTAL_NUMBER_OF_FREQUENCY = 3, GET_FREQUENCY_DATA_BY_INDEX = 4, MAC_WRITE = 28, MAC_READ = 29,
-    ENABLE_USER_CONFIGURATION_UPDATE = 49, RM_SYSTEM_COMMAND = 96, RM_CEC_COMMAND = 97,
-    RM_IR_COMMAND = 98, RM_EEDID_COMMAND = 100, GET_APP_BOARD_TYPE = 122, EDID_GET_PROPS = 125,
-    STORAGE_CELL_MODIFY = 139, IS_BOOTLDR = 148, UNREGISTER_SPECIFIC_DEVICE = 154,
-    CMD_UNREGISTER_ALL = 170, STORAGE_MODIFY_USER_CELL = 203, GET_APP_PROTOCOL_VERSION = 205,
-    STORAGE_GET_CELL = 210, GET_APP_VERSION = 226, USER_STATISTICS_DB_GET = 230,
+    ENABLE_USER_CONFIGURATION_UPDATE = 49, SET_PROTECTION_LEVEL = 94, RM_SYSTEM_COMMAND = 96,
+    RM_CEC_COMMAND = 97, RM_IR_COMMAND = 98, RM_HDCP_COMMAND = 99, RM_EEDID_COMMAND = 100,
+    GET_APP_BOARD_TYPE = 122, UPDATE_MAC_START_SHAHAF_NEW = 123, EDID_GET_PROPS = 125,
+    STORAGE_CELL_MODIFY = 139, BL_FWU_START = 140, BL_FWU_SEND = 142, BL_FWU_COMPLETED = 143,
+    BL_RESTART = 144, EXEC_BOOTLOADER = 146, BL_ERASE_DONE_NOTIFICATOIN = 147, IS_BOOTLDR = 148,
+    UNREGISTER_SPECIFIC_DEVICE = 154, CMD_UNREGISTER_ALL = 170, STORAGE_MODIFY_USER_CELL = 203,
+    GET_APP_PROTOCOL_VERSION = 205, STORAGE_GET_CELL = 210, STORAGE_RESTORE_PARTIAL = 211,
+    REQUIRED_DATA_BYTE = 227, GET_APP_VERSION = 226, USER_STATISTICS_DB_GET = 230,
     USER_STATISTICS_DB_CLEAN = 231, SYSTEM_RESTART = 255
 };
+
+/* size of the next raw chunk of a MAC image that the unit asks for */
+#define MAC_CHUNK 32
 
 /* MAC memory addresses of the registered-receiver table */
 enum { RECV_COUNT = 0x3060, RECV_SELECT = 0x3070, RECV_MAC = 0x3080, RECV_SERIAL = 0x31E0 };
@@ -52,7 +58,7 @@ static int receiver_count, selected;
 static unsigned short stats[16];
 static int stats_count;
 static struct report queue[QUEUE];
-static int q_head, q_tail, drop_pending, trace_pending;
+static int q_head, q_tail, drop_pending, trace_pending, mac_transfer;
 static int handle;
 
 static long long now_ms(void)
@@ -68,18 +74,19 @@ static int plugged(void)
     return path != NULL && access(path, R_OK) == 0;
 }
 
-static void push_report(const unsigned char *payload, int n)
+static void push_report(const unsigned char *payload, int n, int delay)
 {
     struct report *r = &queue[q_tail];
     memset(r->data, 0, REPORT);
     memcpy(r->data + 2, payload, n);
     r->data[REPORT - 1] = (unsigned char)(2 + n);
-    r->ready = now_ms() + 3; /* readable a few milliseconds after the write, as on a bus */
+    r->ready = now_ms() + delay;
     q_tail = (q_tail + 1) % QUEUE;
 }
 
-/* A reply frame: 00 24 x x x cmd lenHi lenLo data... trailer, cut into 61-byte reports. */
-static void reply(int cmd, const unsigned char *data, int len)
+/* A reply frame: 00 24 x x x cmd lenHi lenLo data... trailer, cut into 61-byte reports, readable
+ * delay milliseconds after the write that caused it. */
+static void reply_later(int cmd, const unsigned char *data, int len, int delay)
 {
     unsigned char frame[8 + 0x10000 + 1];
     int n = 0, i;
@@ -92,7 +99,29 @@ static void reply(int cmd, const unsigned char *data, int len)
     n += len;
     frame[n++] = 0x00;
     for (i = 0; i < n; i += PAYLOAD)
-        push_report(frame + i, n - i < PAYLOAD ? n - i : PAYLOAD);
+        push_report(frame + i, n - i < PAYLOAD ? n - i : PAYLOAD, delay);
+}
+
+/* a reply is readable a few milliseconds after the write, as on a bus */
+static void reply(int cmd, const unsigned char *data, int len)
+{
+    reply_later(cmd, data, len, 5);
+}
+
+/* the unit answers, then drops off the bus once and comes back in the given mode */
+static void restart(int cmd, int in_bootloader)
+{
+    reply(cmd, NULL, 0);
+    bootloader = in_bootloader;
+    restarts++;
+    drop_pending = trace_pending = 1;
+}
+
+/* each part of a MAC image is answered with the size of the next chunk */
+static void next_mac_chunk(void)
+{
+    unsigned char size[2] = { MAC_CHUNK, 0 };
+    reply(REQUIRED_DATA_BYTE, size, 2);
 }
 
 static void reply_byte(int cmd, int value)
@@ -106,7 +135,7 @@ static void push_trace(void)
 {
     unsigned char t[] = { 0xB7, side == 2 ? 0xBB : 0xAA, 0x00, 0x00, 0x01, 0x01,
                           0x01, 0x00, 0x04, 0x00, 0x00, 0x00, (unsigned char)(restarts & 0x7F), 0xD9 };
-    push_report(t, sizeof t);
+    push_report(t, sizeof t, 5);
 }
 
 static int parse_mac(const char *s, unsigned char *out)
@@ -263,10 +292,25 @@ static void command(int cmd, const unsigned char *p, int len)
         memcpy(cells, file_cells, sizeof cells);
         reply(cmd, NULL, 0);
         break;
-    case SYSTEM_RESTART:
+    case SYSTEM_RESTART: restart(cmd, 0); break;
+    case EXEC_BOOTLOADER: restart(cmd, 1); break;
+    case BL_RESTART: restart(cmd, 0); break;
+    case BL_FWU_START:
         reply(cmd, NULL, 0);
-        restarts++;
-        drop_pending = trace_pending = 1;
+        reply_later(BL_ERASE_DONE_NOTIFICATOIN, NULL, 0, 200); /* erase done, a little later */
+        break;
+    case BL_FWU_SEND:
+    case BL_FWU_COMPLETED:
+    case SET_PROTECTION_LEVEL:
+    case STORAGE_RESTORE_PARTIAL: reply(cmd, NULL, 0); break;
+    case UPDATE_MAC_START_SHAHAF_NEW:
+        mac_transfer = 1;
+        next_mac_chunk();
+        break;
+    case RM_HDCP_COMMAND:
+        memset(product, 0, sizeof product);
+        memcpy(product, p, len < (int)sizeof product ? len : (int)sizeof product);
+        reply(cmd, NULL, 0);
         break;
     case MAC_READ: read_mac(cmd, code, length); break;
     case MAC_WRITE:
@@ -348,8 +392,12 @@ int usb_write_raw(void *device, unsigned char *data, int size)
     if (!plugged())
         return -1;
     pthread_mutex_lock(&lock);
-    if (size >= 5 && data[0] == 0xAA && data[1] == 0xBB && data[3] + 5 <= size)
+    if (size >= 5 && data[0] == 0xAA && data[1] == 0xBB && data[3] + 5 == size) {
+        mac_transfer = 0; /* a frame ends a MAC image transfer */
         command(data[2], data + 4, data[3]);
+    } else if (mac_transfer) {
+        next_mac_chunk();
+    }
     pthread_mutex_unlock(&lock);
     return size;
 }

@@ -118,7 +118,8 @@ namespace Connex.Tests
         /// <summary>Calls a widget's handler as its event would.</summary>
         public static void Call(object owner, string method, params object[] args)
         {
-            OnGtk(() => owner.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(owner, args));
+            OnGtk(() => owner.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+                .First(m => m.Name == method && m.GetParameters().Length == args.Length).Invoke(owner, args));
         }
 
         public static string Label(object owner, string name)
@@ -148,20 +149,32 @@ namespace Connex.Tests
             return path;
         }
 
+        public static string Data(string name)
+        {
+            return Path.Combine(BaseDir, "data", name);
+        }
+
         public static void Unplug()
         {
             if (_unitFile == null)
                 return;
+            // a disconnect is not shown while the program is still reading the unit
+            WaitUntil(() => !Api.UpdateInProgress);
             File.Delete(_unitFile);
             _unitFile = null;
             WaitUntil(() => Visible(Window, "NoConnectionImage"));
         }
 
-        /// <summary>Answers the modal message dialog that is open.</summary>
-        public static void Answer(Gtk.ResponseType response)
+        /// <summary>Answers the modal dialog that is open and returns its message.</summary>
+        public static string Answer(Gtk.ResponseType response)
         {
-            WaitUntil(() => Gtk.Window.ListToplevels().OfType<Gtk.MessageDialog>().Any(d => d.Visible));
-            OnGtk(() => Gtk.Window.ListToplevels().OfType<Gtk.MessageDialog>().First(d => d.Visible).Respond(response));
+            WaitUntil(() => Gtk.Window.ListToplevels().OfType<Gtk.Dialog>().Any(d => d.Visible));
+            return OnGtk(() =>
+            {
+                var dialog = Gtk.Window.ListToplevels().OfType<Gtk.Dialog>().First(d => d.Visible);
+                dialog.Respond(response);
+                return (dialog as Gtk.MessageDialog)?.Text;
+            });
         }
 
         public static string Popup()
