@@ -8,6 +8,7 @@ namespace Shared
         private static OperationModeEnum s_Mode = OperationModeEnum.Online;
         private static bool? s_Shadow;
         private static bool? s_Trace;
+        private static Uri s_Server;
 
         public static OperationModeEnum Get()
         {
@@ -36,11 +37,11 @@ namespace Shared
             {
                 if (!IsShadowMode)
                 {
-                    return "https://ws.vendor.example/VersionManagement/v1/basic";
+                    return OnServer("https://ws.vendor.example/VersionManagement/v1/basic");
                 }
                 else
                 {
-                    return "https://services-test.vendor.example/VersionManagement/v1/basic";
+                    return OnServer("https://services-test.vendor.example/VersionManagement/v1/basic");
                 }
             }
         }
@@ -51,13 +52,30 @@ namespace Shared
             {
                 if (!IsShadowMode)
                 {
-                    return "https://ws.vendor.example/Logging/v1/basic";
+                    return OnServer("https://ws.vendor.example/Logging/v1/basic");
                 }
                 else
                 {
-                    return "https://services-test.vendor.example/Logging/v1/basic";
+                    return OnServer("https://services-test.vendor.example/Logging/v1/basic");
                 }
             }
+        }
+
+        /// <summary>
+        /// server.txt beside the exe, holding a base address such as http://127.0.0.1:8080,
+        /// replaces the scheme and host of the service addresses; without it they stand.
+        /// </summary>
+        private static string OnServer(string url)
+        {
+            if (s_Server == null && File.Exists(AppDomain.CurrentDomain.BaseDirectory + "server.txt"))
+            {
+                s_Server = new Uri(File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + "server.txt").Trim());
+            }
+            if (s_Server == null)
+            {
+                return url;
+            }
+            return new UriBuilder(url) { Scheme = s_Server.Scheme, Host = s_Server.Host, Port = s_Server.Port }.Uri.ToString();
         }
 
         public static bool IsTraceMode

@@ -12,9 +12,10 @@ namespace Connex.Tests
 {
     /// <summary>
     /// Runs the program once for the test run, as MainClass joins it (MainWindow, Controller,
-    /// DesktopSpecific), in Local mode, and plugs units of the USB stand-in (stubs/usb) into it.
+    /// DesktopSpecific), and plugs units of the USB stand-in (stubs/usb) into it. Prepare sets up
+    /// the files beside the exe that pick the mode.
     /// </summary>
-    public static class App
+    public static partial class App
     {
         static readonly string BaseDir = Path.GetDirectoryName(typeof(App).Assembly.Location) + Path.DirectorySeparatorChar;
 
@@ -29,15 +30,28 @@ namespace Connex.Tests
         static string _unitFile;
         static Thread _gtkThread;
 
+        /// <summary>How often the program has quit; the test run goes on with the same window.</summary>
+        public static int Quits;
+
+        static partial void Prepare(string baseDir);
+
         public static MainWindow Window
         {
             get
             {
                 if (_window == null)
                 {
-                    File.WriteAllText(Path.Combine(BaseDir, "local.txt"), string.Empty);
+                    Prepare(BaseDir);
                     Environment.SetEnvironmentVariable("CONNEX_UNIT", Path.Combine(Path.GetTempPath(), "connex-no-unit"));
-                    new Thread(() => MainClass.Main(new string[0])) { IsBackground = true }.Start();
+                    new Thread(() =>
+                    {
+                        MainClass.Main(new string[0]);
+                        while (true)
+                        {
+                            Quits++;
+                            Gtk.Application.Run();
+                        }
+                    }) { IsBackground = true }.Start();
                     _window = OnGtk(() => Gtk.Window.ListToplevels().OfType<MainWindow>().First());
                 }
                 return _window;

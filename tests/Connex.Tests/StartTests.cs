@@ -16,5 +16,12 @@ namespace Connex.Tests
             Assert.True(App.Visible(App.Get<InfoPanelControl>(window, "InfoPanel1"), "NoConnectionLabel1"));
             Assert.EndsWith("(Local)", App.OnGtk(() => window.Title));
         }
+
+        [Fact]
+        public void WithoutServerTxtTheVendorsAddressesStand()
+        {
+            Assert.Equal("https://ws.vendor.example/VersionManagement/v1/basic", Shared.OperationMode.ServerUrl);
+            Assert.Equal("https://ws.vendor.example/Logging/v1/basic", Shared.OperationMode.LoggingServerUrl);
+        }
     }
 }
