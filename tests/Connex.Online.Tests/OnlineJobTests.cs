@@ -122,7 +122,7 @@ namespace Connex.Tests
             App.WaitUntil(() => App.OnGtk(() => App.Get<ProgressBar>(progress, "SWDownloadProgressBar").Fraction) > 0);
             App.WaitUntil(() => App.Get<Image>(progress, "SWDownloadImage").Pixbuf == downloaded, 60);
             Assert.Equal("Update Succeeded!", App.Popup());
-            App.WaitUntil(() => !App.Api.UpdateInProgress);
+            App.WaitUntil(() => !App.Api.UpdateInProgress && Window.IsFormClosingEnabled);
             Assert.Equal(new Version(2, 2, 0), App.Device.AmnVersion);
             byte[] syscaps;
             App.Api.SendCommandAndGetResponse(APPLICATION_COMMANDS.MAC_READ, new[] { 0xD0 }, new byte[] { 8, 0 }, out syscaps);

@@ -65,7 +65,7 @@ namespace Connex.Tests
             Burn(App.Data("tx-other-region.valvovo"));
 
             Assert.Equal("Incorrect region", App.Popup());
-            App.WaitUntil(() => !App.Api.UpdateInProgress);
+            App.WaitUntil(() => !App.Api.UpdateInProgress && Window.IsFormClosingEnabled);
             Assert.Equal(new Version(2, 1, 5), App.Device.AmnVersion);
         }
 
@@ -82,6 +82,7 @@ namespace Connex.Tests
 
             Assert.Equal("Update Failed!", App.Popup());
             Assert.True(marked);
+            App.WaitUntil(() => !App.Api.UpdateInProgress && Window.IsFormClosingEnabled);
             Assert.Equal(new Version(2, 1, 5), App.Device.AmnVersion);
         }
 
@@ -96,7 +97,7 @@ namespace Connex.Tests
             Burn(App.Data("tx-2.2.0.valvovo"));
 
             Assert.Equal("Update Succeeded!", App.Popup());
-            App.WaitUntil(() => !App.Api.UpdateInProgress && App.Device.IsDeviceOk);
+            App.WaitUntil(() => !App.Api.UpdateInProgress && Window.IsFormClosingEnabled);
             Assert.False(App.Device.InBootMode);
             Assert.Equal(new Version(2, 2, 0), App.Device.AmnVersion);
             Assert.Equal("Device is OK", App.Label(panel, "DeviceStatusLabel"));
