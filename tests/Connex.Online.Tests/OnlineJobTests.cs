@@ -138,9 +138,7 @@ namespace Connex.Tests
             App.WaitUntil(() => App.Log().Contains("LogTypeInfo, CXGND01, " + serial + ", Connected to device"));
 
             App.Call(App.Get<RegisteredReceiversControl>(Window, "RegisteredReceiversControl"), "OnUnregisterEventboxButtonPressEvent", null, null);
-            var approval = App.Get<ApprovalPopup>(Window, "ReceiversApprovalPopup");
-            App.WaitUntil(() => approval.Visible);
-            App.Call(approval, "OnOkEventboxButtonPressEvent", null, null);
+            App.Approve();
             App.Popup();
             App.WaitUntil(() => App.Log().Contains(serial + ", Unregistered devices"));
 

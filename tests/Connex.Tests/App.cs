@@ -191,6 +191,14 @@ namespace Connex.Tests
             });
         }
 
+        /// <summary>Presses OK on the window's confirmation popup once it shows.</summary>
+        public static void Approve()
+        {
+            var popup = Get<ApprovalPopup>(Window, "ReceiversApprovalPopup");
+            WaitUntil(() => popup.Visible);
+            Call(popup, "OnOkEventboxButtonPressEvent", null, null);
+        }
+
         public static string Popup()
         {
             var popup = Get<Popup>(Window, "PopupNotification");

@@ -135,7 +135,7 @@ namespace Connex.Tests
             Assert.Equal(new[] { "B2C3D4E51", "B2C3D4E52", "", "" }, App.OnGtk(() => receivers.DeviceLabels.Select(l => l.Text).ToArray()));
 
             App.Call(receivers, "OnUnregisterEventboxButtonPressEvent", null, null);
-            Approve();
+            App.Approve();
 
             Assert.Equal("Unregister succeed!", App.Popup());
             Assert.Empty(App.Device.RegisteredDevices);
@@ -150,7 +150,7 @@ namespace Connex.Tests
             Assert.True(App.Visible(receivers, "DeleteReceiver1"));
 
             App.Call(receivers, "OnDeleteReceiver1ButtonPressEvent", null, null);
-            Approve();
+            App.Approve();
 
             Assert.Equal("Unregister succeed!", App.Popup());
             Assert.Equal(new[] { "CX2RX0002B2C3D4E52" }, App.Device.RegisteredDevices.Select(d => d.Sn).ToArray());
@@ -211,13 +211,6 @@ namespace Connex.Tests
             {
                 Console.SetOut(console);
             }
-        }
-
-        static void Approve()
-        {
-            var popup = App.Get<ApprovalPopup>(Window, "ReceiversApprovalPopup");
-            App.WaitUntil(() => popup.Visible);
-            App.Call(popup, "OnOkEventboxButtonPressEvent", null, null);
         }
 
         static string[] Items(ComboBox combo)
