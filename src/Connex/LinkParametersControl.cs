@@ -190,15 +190,18 @@ namespace Connex
             // This dereferences _deviceInfo, so it must only be called after Initialize has
             // received a non-null device.
             var enableFrequenciesChangeIfExists = _deviceInfo.SupportFixedFrequencies && _deviceInfo.Frequencies != null;
-            LinkModeCombobox.Sensitive = BandwidthCombobox.Sensitive = isEnabled ;
+            LinkModeCombobox.Sensitive = isEnabled ;
+            // The bandwidth keeps the restriction SetBandwidth puts on it.
+            BandwidthCombobox.Sensitive = isEnabled && _deviceInfo.Region != Region.INDUSTRIAL && BandwidthCombobox.Model.IterNChildren() > 1;
             FrequencyCombobox.Sensitive = enableFrequenciesChangeIfExists && isEnabled;
             RestoreDefaultsButton.Sensitive = RestoreDefaultsLabel.Sensitive = isEnabled;
         }
 
         /// <summary>
         /// resetIfNeeded is true on initial load. If the device's fixed frequency is not in the
-        /// list, the user is told, the setting is forced to Auto and it is pushed to the device at
-        /// once. It is false when only re-listing frequencies after a bandwidth change.
+        /// list, the user is told, the setting is forced to Auto (on INDUSTRIAL, to the first listed
+        /// frequency) and it is pushed to the device at once. It is false when only re-listing
+        /// frequencies after a bandwidth change.
         /// </summary>
         private void SetFixedFrequenciesItems(DeviceInfo deviceInfo, bool resetIfNeeded)
         {
@@ -258,10 +261,14 @@ namespace Connex
             {
                 // The owning MainWindow is reached by walking four Parent levels. This depends on
                 // where the control sits in the widget tree and throws if that nesting changes.
+                // INDUSTRIAL has no Auto entry, so there the first listed frequency, which index 0
+                // shows, is set instead.
+                var sorted = deviceInfo.Frequencies.GetSortedList(deviceInfo);
+                var frequency = deviceInfo.Region == Region.INDUSTRIAL && sorted.Length > 0 ? sorted[0] : "Auto";
                 var infoDialog = new OkDialog((MainWindow)Parent.Parent.Parent.Parent);
-                infoDialog.SetMessage("Setting frequency mode to Auto");
+                infoDialog.SetMessage(frequency == "Auto" ? "Setting frequency mode to Auto" : "Setting frequency to " + frequency + "MHz");
                 infoDialog.Run();
-                deviceInfo.FixedFrequency = "Auto";
+                deviceInfo.FixedFrequency = frequency;
                 FrequencyCombobox.Active = 0;
                 NewDeviceInfo = deviceInfo.Clone();
                 // The change is applied immediately through the same event as the Update button,

@@ -239,7 +239,7 @@ namespace Connex
         private void SetComboboxes(DeviceInfo device)
         {
             _ignoreSettingSelectedIndex = true;
-            TimeoutCombobox.Active = device.FailSafeTimeout;
+            TimeoutCombobox.Active = device.FailSafeTimeout - 1;
             SBusRateCombobox.Active = device.SBUSRate == 6300 ? 0 : 1;
             _ignoreSettingSelectedIndex = false;
         }

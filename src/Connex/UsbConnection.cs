@@ -140,7 +140,6 @@ namespace Connex
 				usb_close(_deviceHandle);
 				_deviceHandle = IntPtr.Zero;
 				Trace.WriteLine("Connection closed");
-				UsbDisconnected?.Invoke();
 			}
 			finally
 			{

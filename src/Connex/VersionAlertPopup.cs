@@ -113,7 +113,7 @@ namespace Connex
 		{
 			// The buttons and message are shown only when not upgrading, and the progress widgets
 			// only while upgrading.
-			this.UpgradeEventbox.Visible = this.CancelEventbox.Visible = !isUpgrading;
+			this.UpgradeEventbox.Visible = this.CancelEventbox.Visible = this.UpgradeLabel.Visible = this.NotnowLabel.Visible = !isUpgrading;
 			this.PopupTextLabel.Visible = !isUpgrading;
 				
 			this.AppDownloadProgress.Visible = this.PercentLabel.Visible = this.DownloadingLabel.Visible = isUpgrading;

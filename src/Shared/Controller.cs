@@ -67,6 +67,9 @@ namespace Shared
 			_ui.SBusParametersChanged += UpdateSBusParameters;
 			_api.RegisteredReceiversChanged += _ui.UpdateRegisteredDevice;
 
+			// Starts in the disconnected view before the device reader runs, so a device the reader
+			// reports at once is not reset to that view afterwards.
+			UpdateUi(false);
 			// Reading starts after the UI handlers are attached so early connection and receiver
 			// events reach them; the web API progress handlers are attached afterwards.
 			_api.StartReadingDevice();
@@ -76,8 +79,6 @@ namespace Shared
 
 			_ui.CheckForNewFirmare += _webApi.CheckForNewFwVersion;
 			_api.ServerLogged += ApiOnServerLogged;
-			// Starts in the disconnected view until the device reader reports a connection.
-			UpdateUi(false);
 		}
 
 		void UpdateUi(bool deviceConnected)

@@ -503,7 +503,7 @@ namespace Shared
         {
             byte[] ans;
             var res = SendCommandAndGetResponse(APPLICATION_COMMANDS.MAC_READ, new[] {0x100}, new byte[] {1, 0}, out ans);
-            if (res >= 0)
+            if (res >= 0 && ans.Length > 0)
             {
                 return ans[0];
             }
@@ -644,7 +644,7 @@ namespace Shared
 
         public void UpdateisBootLoader()
         {
-            DeviceInfo.InBootMode = Convert.ToBoolean(isBootLoader());
+            DeviceInfo.InBootMode = isBootLoader() > 0;
             Trace.WriteLine("In bootmode : " + (bool)DeviceInfo.InBootMode);
         }
 
@@ -702,10 +702,10 @@ namespace Shared
         {
             if (GetMacSignature() >= 3)
             {
-                var adr = GetMacSysCap();
+                var adr = GetMacSysCap() ?? new byte[0];
                 var bwl = new List<Bandwidth>();
                 var byteIndex = 0; var bitIndex = 5;
-                if ((adr[byteIndex] & (1 << bitIndex)) != 0)
+                if (adr.Length > byteIndex && (adr[byteIndex] & (1 << bitIndex)) != 0)
                 {
                     bwl.Add(Bandwidth._20M);
                 }
@@ -1494,6 +1494,9 @@ namespace Shared
                         NotifyProgress(UpgradeStages.Burn, "Failed to get buffer size: too many attempts failed.", 0);
                         return -1;
                     }
+                    // the chunk got no answer: it is sent again
+                    processedData -= lenPackage;
+                    continue;
                 }
 
                 position += lenPackage;
@@ -1528,6 +1531,9 @@ namespace Shared
                         NotifyProgress(UpgradeStages.Burn, "Failed to write data: too many attempts failed.", 0);
                         return -1;
                     }
+                    // the chunk got no answer: it is sent again
+                    processedData -= lenPackage;
+                    continue;
                 }
                 int progress = processedData * 40 / physOffset;
                 if (previousProgress != progress)
@@ -1987,7 +1993,8 @@ namespace Shared
             if (inBootloader == 0)
             {
                 NotifyProgress(UpgradeStages.Burn, "Firmware upgrade", 8);
-                if (ExecBootloader() < 0)
+                inBootloader = ExecBootloader();
+                if (inBootloader < 0)
                 {
                     return inBootloader;
                 }
@@ -2160,7 +2167,14 @@ namespace Shared
                     var files = Directory.GetFiles(System.IO.Path.GetTempPath(), STATISTICS_PREFIX + "*");
                     foreach (var file in files)
                     {
-                        SendStatisticsFile(file);
+                        try
+                        {
+                            SendStatisticsFile(file);
+                        }
+                        catch (Exception)
+                        {
+                            // a file that cannot be read or sent does not hold back the others
+                        }
                     }
                 }
                 catch (Exception)

@@ -92,9 +92,12 @@ namespace Shared
         }
         public DeviceInfo Clone()
         {
-            // MemberwiseClone copies fields shallowly. The fail-safe arrays get their own copies
-            // below only when HasFailSafe is set; otherwise both instances share them.
+            // MemberwiseClone copies fields shallowly. The registered-device list gets its own copy;
+            // the fail-safe arrays get theirs below only when HasFailSafe is set, otherwise both
+            // instances share them.
             DeviceInfo cloned = (DeviceInfo)MemberwiseClone();
+            if (RegisteredDevices != null)
+                cloned.RegisteredDevices = new List<RegisteredDeviceInfo>(RegisteredDevices);
 
             if (HasFailSafe)
             {

@@ -29,6 +29,7 @@ namespace Shared
                 }
                 catch (Exception)
                 {
+                    return null;
                 }
             }
             return raw;

@@ -167,13 +167,13 @@ namespace Shared
             {
                 if (_isDownloadingFw)
                 {
-                    NotifyProgress(UpgradeStages.Download, "Downloading Firmware" ,i++);
+                    NotifyProgress(UpgradeStages.Download, "Downloading Firmware" ,i);
                 }
                 else
                 {
                     if (NotifyAppProgress != null)
                     {
-                        NotifyAppProgress(i++);
+                        NotifyAppProgress(i);
                     }
                 }
                 Thread.Sleep(20);
@@ -211,6 +211,7 @@ namespace Shared
             catch (Exception)
             {
                 _downloading = false;
+                _responseBytes = null;
                 FWwaiting.Set();
                 DownloadWaiting.Set();
             }

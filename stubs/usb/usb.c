@@ -37,6 +37,8 @@ enum {
 
 /* size of the next raw chunk of a MAC image that the unit asks for */
 #define MAC_CHUNK 32
+/* MAC memory address where the unit keeps how many bytes of the last MAC image it received */
+#define IMAGE_BYTES 0x7FF0
 
 /* MAC memory addresses of the registered-receiver table */
 enum { RECV_COUNT = 0x3060, RECV_SELECT = 0x3070, RECV_MAC = 0x3080, RECV_SERIAL = 0x31E0 };
@@ -60,6 +62,11 @@ static int stats_count;
 static struct report queue[QUEUE];
 static int q_head, q_tail, drop_pending, trace_pending, mac_transfer;
 static int handle;
+/* unit file lines "silent CMD...": commands left unanswered; "unreadable ADDR": MAC reads at
+ * ADDR answered with no data; "lose N...": raw MAC image chunks (counted from 1) that never
+ * arrive, so they get no answer either */
+static unsigned char silent[256];
+static int unreadable, lose[8], lose_count, image_chunks, image_bytes;
 
 static long long now_ms(void)
 {
@@ -124,6 +131,15 @@ static void next_mac_chunk(void)
     reply(REQUIRED_DATA_BYTE, size, 2);
 }
 
+static int lost(int chunk)
+{
+    int i;
+    for (i = 0; i < lose_count; i++)
+        if (lose[i] == chunk)
+            return 1;
+    return 0;
+}
+
 static void reply_byte(int cmd, int value)
 {
     unsigned char b = (unsigned char)value;
@@ -162,6 +178,9 @@ static void load(const char *path)
     memset(product, 0, sizeof product);
     memset(app_version, 0, sizeof app_version);
     q_head = q_tail = drop_pending = trace_pending = 0;
+    memset(silent, 0, sizeof silent);
+    unreadable = -1;
+    lose_count = 0;
     while (fgets(line, sizeof line, f) != NULL) {
         char *hash = strchr(line, '#'), *key, *arg, *save = NULL;
         if (hash != NULL)
@@ -215,6 +234,14 @@ static void load(const char *path)
             strncpy(r->serial, sn, sizeof r->serial - 1);
             strncpy(r->name, name, sizeof r->name - 1);
             receiver_count++;
+        } else if (strcmp(key, "silent") == 0) {
+            while ((arg = strtok_r(NULL, " \t\r\n", &save)) != NULL)
+                silent[strtol(arg, NULL, 0) & 0xFF] = 1;
+        } else if (strcmp(key, "unreadable") == 0) {
+            unreadable = (int)strtol(strtok_r(NULL, " \t\r\n", &save), NULL, 0);
+        } else if (strcmp(key, "lose") == 0) {
+            while (lose_count < 8 && (arg = strtok_r(NULL, " \t\r\n", &save)) != NULL)
+                lose[lose_count++] = (int)strtol(arg, NULL, 0);
         } else if (strcmp(key, "stats") == 0) {
             stats_count = 0;
             while (stats_count < 16 && (arg = strtok_r(NULL, " \t\r\n", &save)) != NULL)
@@ -230,7 +257,10 @@ static void read_mac(int cmd, int address, int length)
 {
     unsigned char out[0x10000];
     memset(out, 0, length);
-    if (address == RECV_COUNT) {
+    if (address == unreadable) {
+        reply(cmd, NULL, 0);
+        return;
+    } else if (address == RECV_COUNT) {
         out[0] = (unsigned char)receiver_count;
     } else if (address == RECV_MAC && selected < receiver_count) {
         memcpy(out, receivers[selected].mac, length < 6 ? length : 6);
@@ -305,6 +335,7 @@ static void command(int cmd, const unsigned char *p, int len)
     case STORAGE_RESTORE_PARTIAL: reply(cmd, NULL, 0); break;
     case UPDATE_MAC_START_SHAHAF_NEW:
         mac_transfer = 1;
+        image_chunks = image_bytes = 0;
         next_mac_chunk();
         break;
     case RM_HDCP_COMMAND:
@@ -394,8 +425,12 @@ int usb_write_raw(void *device, unsigned char *data, int size)
     pthread_mutex_lock(&lock);
     if (size >= 5 && data[0] == 0xAA && data[1] == 0xBB && data[3] + 5 == size) {
         mac_transfer = 0; /* a frame ends a MAC image transfer */
-        command(data[2], data + 4, data[3]);
-    } else if (mac_transfer) {
+        if (!silent[data[2]])
+            command(data[2], data + 4, data[3]);
+    } else if (mac_transfer && !lost(++image_chunks)) {
+        image_bytes += size;
+        mac[IMAGE_BYTES] = (unsigned char)image_bytes;
+        mac[IMAGE_BYTES + 1] = (unsigned char)(image_bytes >> 8);
         next_mac_chunk();
     }
     pthread_mutex_unlock(&lock);

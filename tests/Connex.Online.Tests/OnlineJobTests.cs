@@ -12,6 +12,12 @@ namespace Connex.Tests
     {
         static MainWindow Window { get { return App.Window; } }
 
+        /// <summary>The program, and with it the server stand-in, runs before any test sets the server's data.</summary>
+        public OnlineJobTests()
+        {
+            var window = Window;
+        }
+
         static VersionAlertPopup VersionPopup { get { return App.Get<VersionAlertPopup>(Window, "VersionAlertPopup"); } }
 
         static void CheckClientVersion()
@@ -55,6 +61,8 @@ namespace Connex.Tests
             File.Delete(saved);
             var quits = App.Quits;
             App.Call(VersionPopup, "OnUpgradeEventboxButtonPressEvent", null, null);
+            Assert.False(App.Visible(VersionPopup, "UpgradeLabel"));
+            Assert.False(App.Visible(VersionPopup, "NotnowLabel"));
             App.WaitUntil(() => App.Quits > quits, 60);
 
             Assert.Equal(File.ReadAllBytes(Path.Combine(App.ServerData, "client.bin")), File.ReadAllBytes(saved));
@@ -128,6 +136,21 @@ namespace Connex.Tests
             App.Api.SendCommandAndGetResponse(APPLICATION_COMMANDS.MAC_READ, new[] { 0xD0 }, new byte[] { 8, 0 }, out syscaps);
             Assert.Equal(new byte[] { 0x20, 0, 0, 0, 0, 0x44, 0, 0 }, syscaps);
             App.WaitUntil(() => App.Log().Contains(serial + ", Upgrade succeeded"));
+
+            // a download that fails after this one burns nothing
+            App.Plug("tx");
+            App.Server.Stop();
+            try
+            {
+                App.Call(Window, "OnFwUpgradePanelUpgradeButtonClick", null, EventArgs.Empty);
+                Assert.Equal("Update Failed!", App.Popup(60));
+            }
+            finally
+            {
+                App.StartServer();
+            }
+            App.WaitUntil(() => !App.Api.UpdateInProgress && Window.IsFormClosingEnabled);
+            Assert.Equal(new Version(2, 1, 5), App.Device.AmnVersion);
         }
 
         [Fact]

@@ -199,10 +199,10 @@ namespace Connex.Tests
             Call(popup, "OnOkEventboxButtonPressEvent", null, null);
         }
 
-        public static string Popup()
+        public static string Popup(int seconds = 40)
         {
             var popup = Get<Popup>(Window, "PopupNotification");
-            WaitUntil(() => popup.Visible);
+            WaitUntil(() => popup.Visible, seconds);
             var text = OnGtk(() => popup.Text);
             OnGtk(() => popup.Visible = false);
             return text;

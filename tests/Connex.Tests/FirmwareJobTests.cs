@@ -102,6 +102,33 @@ namespace Connex.Tests
             Assert.Equal(new Version(2, 2, 0), App.Device.AmnVersion);
             Assert.Equal("Device is OK", App.Label(panel, "DeviceStatusLabel"));
         }
+
+        [Fact]
+        public void AUnitThatDoesNotEnterTheBootLoaderFailsTheBurn()
+        {
+            // 146: EXEC_BOOTLOADER goes unanswered
+            App.Plug("tx", "silent 146");
+            Burn(App.Data("tx-2.2.0.valvovo"));
+
+            Assert.Equal("Update Failed!", App.Popup());
+            App.WaitUntil(() => !App.Api.UpdateInProgress && Window.IsFormClosingEnabled);
+            Assert.Equal(new Version(2, 1, 5), App.Device.AmnVersion);
+        }
+
+        [Fact]
+        public void MacImageChunksThatGetNoAnswerAreSentAgain()
+        {
+            // raw chunk 2 is the first after the image header, chunk 5 the first of the second part
+            App.Plug("tx", "lose 2 5");
+            Burn(App.Data("tx-2.2.0.valvovo"));
+
+            Assert.Equal("Update Succeeded!", App.Popup(90));
+            App.WaitUntil(() => !App.Api.UpdateInProgress && Window.IsFormClosingEnabled);
+            byte[] received;
+            App.Api.SendCommandAndGetResponse(APPLICATION_COMMANDS.MAC_READ, new[] { 0x7FF0 }, new byte[] { 2, 0 }, out received);
+            // the whole MAC image of the file: 33 + 64 bytes of its first part, 64 of its second
+            Assert.Equal(161, received[0] | received[1] << 8);
+        }
     }
 
     /// <summary>The rules the burn rests on.</summary>

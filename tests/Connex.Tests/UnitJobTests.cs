@@ -25,9 +25,30 @@ namespace Connex.Tests
             Assert.Equal("SN:CX2TX000A7F3K9Q2B", App.OnGtk(() => App.Get<EventBox>(sn, "eventbox1").TooltipText));
             Assert.False(App.Visible(Window, "NoConnectionImage"));
 
+            var connection = App.Get<UsbConnection>(App.Api, "_connection");
+            var disconnects = 0;
+            System.Action count = () => disconnects++;
+            connection.UsbDisconnected += count;
             App.Unplug();
+            System.Threading.Thread.Sleep(1000);
+            connection.UsbDisconnected -= count;
+            Assert.Equal(1, disconnects);
             Assert.False(App.Visible(info, "ModuleLabel"));
             Assert.True(App.Visible(info, "NoConnectionLabel1"));
+        }
+
+        [Fact]
+        public void AFailedBootStateOrCapabilityReadStillShowsTheUnit()
+        {
+            // 2 is no boot state
+            App.Plug("tx", "bootloader 2");
+            Assert.False(App.Device.InBootMode);
+            Assert.Equal("Device is OK", App.Label(App.Get<FWUpgradePanel>(Window, "FWUpgradePanel"), "DeviceStatusLabel"));
+
+            // the capability read is answered with no data
+            App.Plug("tx", "unreadable 0xF0");
+            Assert.Empty(App.Device.BandwidthList);
+            Assert.Equal("2.1.5", App.Label(App.Get<InfoPanelControl>(Window, "InfoPanel1"), "FWLabel"));
         }
 
         [Fact]
@@ -102,6 +123,19 @@ namespace Connex.Tests
             Assert.Equal("Update Succeeded!", App.Popup());
             Assert.Equal(SubRegion.SRD, App.Device.SubRegion);
             Assert.Equal("Auto", App.Device.FixedFrequency);
+        }
+
+        [Fact]
+        public void IndustrialFrequencyNotInTheListIsSetToTheFirstListed()
+        {
+            // region INDUSTRIAL (24) has no Auto entry; 5745 MHz is not in the unit's list
+            App.Plug("tx", "cell 1024 24", "cell 2 0x68 0xA9 0x57 0x00");
+            Assert.Equal("Setting frequency to 5180MHz", App.Answer(ResponseType.Ok));
+
+            Assert.Equal("Update Succeeded!", App.Popup());
+            Assert.Equal("5180", App.Device.FixedFrequency);
+            var frequency = App.Get<ComboBox>(App.Get<LinkParametersControl>(Window, "LinkParametersControl"), "FrequencyCombobox");
+            Assert.Equal("5180MHz", App.OnGtk(() => frequency.ActiveText));
         }
 
         [Fact]
