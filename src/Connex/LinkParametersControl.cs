@@ -237,7 +237,8 @@ namespace Connex
             // The starting value makes the combobox index line up with the Auto offset. With Auto
             // in the list, the first frequency gets index 1. For INDUSTRIAL it gets index 0.
             var currentIndex = (deviceInfo.Region == Region.INDUSTRIAL) ? -1 : 0;
-            foreach (var f in deviceInfo.Frequencies.GetSortedList(deviceInfo))
+            var sorted = deviceInfo.Frequencies.GetSortedList(deviceInfo);
+            foreach (var f in sorted)
             {
                 // Labels carry an "MHz" suffix. ConfigurationDataChanged strips it again to get
                 // back the raw value compared with FixedFrequency.
@@ -259,12 +260,11 @@ namespace Connex
 
             if (!setFrequency && resetIfNeeded)
             {
-                // The owning MainWindow is reached by walking four Parent levels. This depends on
-                // where the control sits in the widget tree and throws if that nesting changes.
                 // INDUSTRIAL has no Auto entry, so there the first listed frequency, which index 0
                 // shows, is set instead.
-                var sorted = deviceInfo.Frequencies.GetSortedList(deviceInfo);
                 var frequency = deviceInfo.Region == Region.INDUSTRIAL && sorted.Length > 0 ? sorted[0] : "Auto";
+                // The owning MainWindow is reached by walking four Parent levels. This depends on
+                // where the control sits in the widget tree and throws if that nesting changes.
                 var infoDialog = new OkDialog((MainWindow)Parent.Parent.Parent.Parent);
                 infoDialog.SetMessage(frequency == "Auto" ? "Setting frequency mode to Auto" : "Setting frequency to " + frequency + "MHz");
                 infoDialog.Run();
