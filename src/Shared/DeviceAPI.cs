@@ -223,12 +223,12 @@ namespace Shared
             if (DeviceInfo.InBootMode != null)
                 if (DeviceInfo.InBootMode == true)
                 {
-                    UpdateProduсtID();
+                    UpdateProductID();
                     return;
                 }
 
             UpdateAppVersion();
-            UpdateProduсtID();
+            UpdateProductID();
             UpdateRegion();
             UpdateSubRegion();
             UpdateSBusRate();
@@ -656,7 +656,7 @@ namespace Shared
             Trace.WriteLine("App version : " + DeviceInfo.AppVersion);
         }
 
-        public void UpdateProduсtID()
+        public void UpdateProductID()
         {
             string productID;
             if (GetProductID(out productID) > 0)
