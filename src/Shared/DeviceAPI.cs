@@ -425,7 +425,7 @@ namespace Shared
             AmnVersion = new Version(0, 0, 0, 0);
             if (DeviceInfo.BoardSide == SIDE.TX || DeviceInfo.BoardSide == SIDE.RX)
             {
-                var cell = DeviceInfo.BoardSide == SIDE.TX ? 105 : 63;
+                var cell = DeviceInfo.BoardSide == SIDE.TX ? (int)STORAGE_CELL_TX.OBDAFEN_PACKAGE_VERSION : (int)STORAGE_CELL_RX.OBDAFEN_PACKAGE_VERSION;
                 byte[] data;
                 if (SendCommandAndGetResponse(APPLICATION_COMMANDS.STORAGE_GET_CELL, new[] { cell }, null, out data) >= 0)
                 {
@@ -1612,9 +1612,9 @@ namespace Shared
         {
             int id = -1;
             if (DeviceInfo.BoardSide == SIDE.TX)
-                id = 105;
+                id = (int)STORAGE_CELL_TX.OBDAFEN_PACKAGE_VERSION;
             else if (DeviceInfo.BoardSide == SIDE.RX)
-                id = 63;
+                id = (int)STORAGE_CELL_RX.OBDAFEN_PACKAGE_VERSION;
             if (id != -1)
             {
                 return SetStorageCellByVersion(id, amn_version, APPLICATION_COMMANDS.STORAGE_CELL_MODIFY);
@@ -1640,7 +1640,7 @@ namespace Shared
                 var side = (SIDE) Enum.Parse(typeof(SIDE), config.Side.ToUpper());
 
                 NotifyProgress(UpgradeStages.Burn, "Configuration upgrade", 94);
-                var rfPowerCell = (side == SIDE.RX) ? 3 : 3;
+                var rfPowerCell = (side == SIDE.RX) ? (int)STORAGE_CELL_ID_RX.RF_PWR : (int)STORAGE_CELL_ID_TX.RF_PWR;
                 var rfPower = new byte[1];
                 rfPower[0] = (byte)(config.Power & 0xFF);
                 if (SetFirmwareStorageCellbyID(rfPowerCell, rfPower) < 0)
@@ -1713,7 +1713,7 @@ namespace Shared
                 }
 
                 NotifyProgress(UpgradeStages.Burn, "Configuration upgrade", 95);
-                int configVersion = (side == SIDE.RX) ? 16 : 16;
+                int configVersion = (side == SIDE.RX) ? (int)STORAGE_CELL_ID_RX.CONFIGURATION_VERSION : (int)STORAGE_CELL_ID_TX.CONFIGURATION_VERSION;
                 var version = new byte[string.IsNullOrEmpty(config.Signature) ? 4 : 8];
                 try
                 {
@@ -1787,7 +1787,7 @@ namespace Shared
                 NotifyProgress(UpgradeStages.Burn, "Configuration upgrade", 94);
                 var rfPower = new byte[1];
                 rfPower[0] = (byte)(config.Power & 0xFF);
-                var rfPowerCell = (side == SIDE.RX) ? 4 : 4;
+                var rfPowerCell = (side == SIDE.RX) ? (int)STORAGE_CELL_ADDRESS_RX.POWER : (int)STORAGE_CELL_ADDRESS_TX.POWER;
                 if (SetStorageCellNew(rfPowerCell, rfPower) < 0)
                 {
                     throw new Exception("Failed to modify rfPower");
@@ -1833,7 +1833,7 @@ namespace Shared
                 }
 
                 NotifyProgress(UpgradeStages.Burn, "Configuration upgrade", 95);
-                var configVersion = (side == SIDE.RX) ? 59 : 101;
+                var configVersion = (side == SIDE.RX) ? (int)STORAGE_CELL_ADDRESS_RX.CONFIGURATION_VERSION : (int)STORAGE_CELL_ADDRESS_TX.CONFIGURATION_VERSION;
                 var version = new byte[string.IsNullOrEmpty(config.Signature) ? 4 : 8];
                 try
                 {
