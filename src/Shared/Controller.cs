@@ -138,7 +138,7 @@ namespace Shared
 
 					if (device.SupportFixedFrequencies)
 					{
-						var frequency = uint.MaxValue;
+						var frequency = Frequency.AUTO_FREQUENCY;
 						if (device.FixedFrequency != "Auto")
 							frequency = uint.Parse(device.FixedFrequency) * 1000;
 

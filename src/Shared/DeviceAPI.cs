@@ -770,11 +770,11 @@ namespace Shared
                     {
                         GetFrequencyInfo(freqindex, out freqstr);
                         var frq = new Frequency(freqstr);
-                        if (frq.Type == 0 && frq.TransmitType != 0) //not place holder or not rx only
+                        if (frq.Type == (int)Frequency.TypeEnum.Normal && frq.TransmitType != (int)Frequency.TransmitTypeEnum.Deny) //not place holder or not rx only
                             frequencies.AddFrequency(frq);
                     }
                     DeviceInfo.Frequencies = frequencies;
-                    DeviceInfo.FixedFrequency = curr_freq == uint.MaxValue ? DeviceInfo.FixedFrequency = "Auto" : DeviceInfo.FixedFrequency = (curr_freq / 1000).ToString();
+                    DeviceInfo.FixedFrequency = curr_freq == Frequency.AUTO_FREQUENCY ? "Auto" : (curr_freq / 1000).ToString();
                     Trace.WriteLine("Frequency : " + DeviceInfo.FixedFrequency);
                 }
             }

@@ -87,7 +87,7 @@ namespace Shared
         {
             get
             {
-                return Bandwidth == Bandwidth._20M || Bandwidth == (Bandwidth)0 || Bandwidth == Bandwidth.AUTO;
+                return Bandwidth == Bandwidth._20M || Bandwidth == Bandwidth._40M || Bandwidth == Bandwidth.AUTO;
             }
         }
         public DeviceInfo Clone()

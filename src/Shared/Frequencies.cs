@@ -13,7 +13,7 @@ namespace Shared
 
         /// <summary>
         /// Sorts the stored list in place, then keeps values by bandwidth: 20M drops
-        /// bonding-channel entries, 40M emits one midpoint per entry whose BondingChannel is 1. Any
+        /// bonding-channel entries, 40M emits one midpoint per entry whose BondingChannel is Low. Any
         /// other bandwidth yields an empty array.
         /// </summary>
         public string[] GetSortedList(DeviceInfo deviceInfo)
@@ -33,9 +33,9 @@ namespace Shared
                 }
                 else if (deviceInfo.Bandwidth == Bandwidth._40M)
                 {
-                    if (m_RawList[i].BondingChannel == 1)
+                    if (m_RawList[i].BondingChannel == (int)Frequency.BondingChannelEnum.Low)
                     {
-                        // The midpoint reads the next entry, so a BondingChannel 1 entry must not
+                        // The midpoint reads the next entry, so a Low BondingChannel entry must not
                         // be last after sorting. Integer division truncates: 5180 and 5185 give
                         // 5182.
                         int firstvalue = int.Parse(m_RawList[i].Value);
