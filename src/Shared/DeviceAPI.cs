@@ -374,7 +374,7 @@ namespace Shared
                 {
                     if (data != null && data.Length != 0)
                     {
-                        SBusRate = BitConverter.ToInt16(data.ToArray(), 0);
+                        SBusRate = BitConverter.ToInt16(data, 0);
                         return data.Length;
                     }
                     return ERROR_INVALID_DATA;
@@ -490,7 +490,7 @@ namespace Shared
                 {
                     if (ans != null)
                     {
-                        rdi.DeviceName = Encoding.UTF8.GetString(ans.ToArray());
+                        rdi.DeviceName = Encoding.UTF8.GetString(ans);
                     }
                 }
 
@@ -645,7 +645,7 @@ namespace Shared
         public void UpdateisBootLoader()
         {
             DeviceInfo.InBootMode = isBootLoader() > 0;
-            Trace.WriteLine("In bootmode : " + (bool)DeviceInfo.InBootMode);
+            Trace.WriteLine("In bootmode : " + DeviceInfo.InBootMode);
         }
 
         public void UpdateAppVersion()
@@ -805,7 +805,7 @@ namespace Shared
                     if (index == -1)
                         index = val.IndexOf("0X");
 
-                    int num = int.Parse(index != -1 ? val.Substring(index + 2, val.Length - index - 2) : val, index > -1 ? System.Globalization.NumberStyles.HexNumber : System.Globalization.NumberStyles.Integer);
+                    int num = int.Parse(index != -1 ? val.Substring(index + 2, val.Length - index - 2) : val, index > -1 ? NumberStyles.HexNumber : NumberStyles.Integer);
 
                     demo[i] = Convert.ToByte(num);
                     i++;
@@ -1591,7 +1591,7 @@ namespace Shared
                     if (index == -1)
                         index = val.IndexOf("0X");
 
-                    int num = int.Parse(index != -1 ? val.Substring(index + 2, val.Length - index - 2) : val, index > -1 ? System.Globalization.NumberStyles.HexNumber : System.Globalization.NumberStyles.Integer);
+                    int num = int.Parse(index != -1 ? val.Substring(index + 2, val.Length - index - 2) : val, index > -1 ? NumberStyles.HexNumber : NumberStyles.Integer);
 
                     demo[i] = Convert.ToByte(num);
                     i++;
@@ -1665,7 +1665,7 @@ namespace Shared
                     throw new Exception("ProductID mismatch");
                 }
 
-                var percentPerCell = Convert.ToInt32(70/config.AppCells.Count);
+                var percentPerCell = 70 / config.AppCells.Count;
 
                 foreach (var cell in config.AppCells)
                 {
@@ -1792,7 +1792,7 @@ namespace Shared
                 {
                     throw new Exception("Failed to modify rfPower");
                 }
-                var percentPerCell = Convert.ToInt32(70 / config.AppCells.Count);
+                var percentPerCell = 70 / config.AppCells.Count;
                 foreach (var cell in config.AppCells)
                 {
                     progress += percentPerCell;
@@ -2164,7 +2164,7 @@ namespace Shared
             {
                 try
                 {
-                    var files = Directory.GetFiles(System.IO.Path.GetTempPath(), STATISTICS_PREFIX + "*");
+                    var files = Directory.GetFiles(Path.GetTempPath(), STATISTICS_PREFIX + "*");
                     foreach (var file in files)
                     {
                         try

@@ -46,17 +46,17 @@ namespace Shared
         #region STATES
         public bool foundCommand()
         {
-            return ((State == 9) ? true : false);
+            return State == 9;
         }
 
         public bool foundTrace()
         {
-            return ((State == 17) ? true : false);
+            return State == 17;
         }
         
         public bool seemsTrace()
         {
-            return ((State >= 10) ? true : false);
+            return State >= 10;
         }
 
         #endregion STATES

@@ -38,13 +38,13 @@ namespace Shared
             int syscapBlockCountAddress = 0x101;
             int syscapBaseAddress = 0xd0;
             byte[] syscapRes;
-            m_Api.SendCommandAndGetResponse(Shared.APPLICATION_COMMANDS.MAC_READ, new int[] { syscapEnabledAddress }, new byte[] { 0x01, 0x00 }, out syscapRes);
+            m_Api.SendCommandAndGetResponse(APPLICATION_COMMANDS.MAC_READ, new int[] { syscapEnabledAddress }, new byte[] { 0x01, 0x00 }, out syscapRes);
             if (configuration.SystemCapabilites.signature != syscapRes[0])
             {
                 return -1;
             }
             byte[] syscapBlockCountRes;
-            m_Api.SendCommandAndGetResponse(Shared.APPLICATION_COMMANDS.MAC_READ, new int[] { syscapBlockCountAddress }, new byte[] { 0x01, 0x00 }, out syscapBlockCountRes);
+            m_Api.SendCommandAndGetResponse(APPLICATION_COMMANDS.MAC_READ, new int[] { syscapBlockCountAddress }, new byte[] { 0x01, 0x00 }, out syscapBlockCountRes);
             if (configuration.SystemCapabilites.block_count != syscapBlockCountRes[0])
             {
                 return -1;
@@ -63,7 +63,7 @@ namespace Shared
             for (int block_index = 0; block_index < configuration.SystemCapabilites.block_count; block_index++)
             {
                 byte[] syscapBlockRes;
-                if (m_Api.SendCommandAndGetResponse(Shared.APPLICATION_COMMANDS.MAC_READ, new int[] { syscapBaseAddress + block_index }, new byte[] { 0x08, 0x00 }, out syscapBlockRes) != 0)
+                if (m_Api.SendCommandAndGetResponse(APPLICATION_COMMANDS.MAC_READ, new int[] { syscapBaseAddress + block_index }, new byte[] { 0x08, 0x00 }, out syscapBlockRes) != 0)
                 {
                     return -1;
                 }

@@ -45,7 +45,7 @@ namespace Shared
                     break;
                 }
             }
-            return Encoding.UTF8.GetString(byteArray.ToArray(), 0, i);
+            return Encoding.UTF8.GetString(byteArray, 0, i);
         }
 
         public static byte[] LoadFimware(string fileName)
