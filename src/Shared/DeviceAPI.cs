@@ -794,7 +794,7 @@ namespace Shared
             try
             {
                 ushort i = 2;
-                var demo = new byte[100];
+                var buffer = new byte[100];
 
                 var vals = param.Split(',');
 
@@ -807,15 +807,15 @@ namespace Shared
 
                     int num = int.Parse(index != -1 ? val.Substring(index + 2, val.Length - index - 2) : val, index > -1 ? NumberStyles.HexNumber : NumberStyles.Integer);
 
-                    demo[i] = Convert.ToByte(num);
+                    buffer[i] = Convert.ToByte(num);
                     i++;
                 }
 
-                demo[1] = (byte)((id & 0xFF00) >> 8);
-                demo[0] = (byte)(id & 0xFF);
+                buffer[1] = (byte)((id & 0xFF00) >> 8);
+                buffer[0] = (byte)(id & 0xFF);
 
                 var arrTruncMsg = new byte[i];
-                Array.Copy(demo, arrTruncMsg, i);
+                Array.Copy(buffer, arrTruncMsg, i);
 
                 return SendCommandAndGetResponse(cmd, null, arrTruncMsg);
             }
@@ -1580,7 +1580,7 @@ namespace Shared
             try
             {
                 ushort i = 0;
-                var demo = new byte[100];
+                var buffer = new byte[100];
 
                 var vals = param.Split(',');
 
@@ -1593,12 +1593,12 @@ namespace Shared
 
                     int num = int.Parse(index != -1 ? val.Substring(index + 2, val.Length - index - 2) : val, index > -1 ? NumberStyles.HexNumber : NumberStyles.Integer);
 
-                    demo[i] = Convert.ToByte(num);
+                    buffer[i] = Convert.ToByte(num);
                     i++;
                 }
 
                 var arrTruncMsg = new byte[i];
-                Array.Copy(demo, arrTruncMsg, i);
+                Array.Copy(buffer, arrTruncMsg, i);
 
                 return MAC_write(address, arrTruncMsg);
             }
@@ -1983,20 +1983,20 @@ namespace Shared
                 }
             }
             NotifyProgress(UpgradeStages.Burn, "Firmware upgrade", 7);
-            int inBootloader = isBootLoader();
-            if (inBootloader < 0)
+            int resp = isBootLoader();
+            if (resp < 0)
             {
                 NotifyProgress(UpgradeStages.Burn, "Failed to check bootloader state", 0);
-                return inBootloader;
+                return resp;
             }
 
-            if (inBootloader == 0)
+            if (resp == 0)
             {
                 NotifyProgress(UpgradeStages.Burn, "Firmware upgrade", 8);
-                inBootloader = ExecBootloader();
-                if (inBootloader < 0)
+                resp = ExecBootloader();
+                if (resp < 0)
                 {
-                    return inBootloader;
+                    return resp;
                 }
 
                 NotifyProgress(UpgradeStages.Burn, "Firmware upgrade", 9);
@@ -2020,11 +2020,11 @@ namespace Shared
             }
 
             NotifyProgress(UpgradeStages.Burn, "Firmware upgrade", 10);
-            inBootloader = StartFWUpdate();
-            if (inBootloader < 0)
+            resp = StartFWUpdate();
+            if (resp < 0)
             {
                 NotifyProgress(UpgradeStages.Burn, "Failed to StartFWUpdate", 0);
-                return inBootloader;
+                return resp;
             }
 
             NotifyProgress(UpgradeStages.Burn, "Firmware upgrade", 11);
@@ -2046,19 +2046,19 @@ namespace Shared
 
             var len = sizes[type == SIDE.TX ? 0 : 5];
             NotifyProgress(UpgradeStages.Burn, "Firmware upgrade", 13);
-            inBootloader = write_firmware(Firmware, sendOffset, len);
-            if (inBootloader < 0)
+            resp = write_firmware(Firmware, sendOffset, len);
+            if (resp < 0)
             {
                 NotifyProgress(UpgradeStages.Burn, "Firmware upgrade Failed", 0);
-                return inBootloader;
+                return resp;
             }
 
             NotifyProgress(UpgradeStages.Burn, "Firmware upgrade", 39);
-            inBootloader = EndFWUpdate();
-            if (inBootloader < 0)
+            resp = EndFWUpdate();
+            if (resp < 0)
             {
                 NotifyProgress(UpgradeStages.Burn, "Failed getting EndFWUpdate response", 0);
-                return inBootloader;
+                return resp;
             }
             WaitingForDeviceEvent.WaitOne(2000);
             NotifyProgress(UpgradeStages.Burn, "Firmware upgrade", 40);
@@ -2081,11 +2081,11 @@ namespace Shared
             }
 
             NotifyProgress(UpgradeStages.Burn, "Mac upgrade", 42);
-            inBootloader = write_mac(Firmware, macOffset, sizeMac, (type == SIDE.TX));
-            if (inBootloader < 0)
+            resp = write_mac(Firmware, macOffset, sizeMac, (type == SIDE.TX));
+            if (resp < 0)
             {
                 NotifyProgress(UpgradeStages.Burn, "Failed upgrading Mac", 0);
-                return inBootloader;
+                return resp;
             }
 
             NotifyProgress(UpgradeStages.Burn, "Mac upgrade", 90);
@@ -2099,21 +2099,21 @@ namespace Shared
 
             GetDeviceType(10);
             NotifyProgress(UpgradeStages.Burn, "Configuration upgrade", 91);
-            inBootloader = write_config(Firmware, offsetTmp, sizeTmp, checkRegion);
-            if (inBootloader < 0)
+            resp = write_config(Firmware, offsetTmp, sizeTmp, checkRegion);
+            if (resp < 0)
             {
                 NotifyProgress(UpgradeStages.Burn, "Failed upgrading configuration", 0);
-                return inBootloader;
+                return resp;
             }
 
             NotifyProgress(UpgradeStages.Burn, "Version upgrade", 98);
             var bAmnVersion = new byte[4];
             Array.Copy(Firmware, 1, bAmnVersion, 0, 4);
-            inBootloader = WriteAmnVersion(bAmnVersion);
-            if (inBootloader < 0)
+            resp = WriteAmnVersion(bAmnVersion);
+            if (resp < 0)
             {
                 NotifyProgress(UpgradeStages.Burn, "Failed upgrading version", 0);
-                return inBootloader;
+                return resp;
             }
 
             NotifyProgress(UpgradeStages.Burn, "Done", 100);
